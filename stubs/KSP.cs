@@ -1,11 +1,10 @@
 // Stand-in for the game (KSP): only what the recorder and the host's part use; the host sets the
-// fields and statics and fires the events.
+// fields and statics.
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 
-[AttributeUsage(AttributeTargets.Class)]
 public class KSPAddon : Attribute {
  public enum Startup { Flight }
  public Startup startup;
@@ -37,19 +36,12 @@ public static class VersioningBase {
 
 public struct Vector3d {
  public double x, y, z;
- public Vector3d(double x, double y, double z) { this.x = x; this.y = y; this.z = z; }
  public static implicit operator Vector3(Vector3d v) { return new Vector3((float)v.x, (float)v.y, (float)v.z); }
 }
 
-public class CelestialBody {
- public string bodyName;
- public Transform bodyTransform = new Transform();
-}
+public class CelestialBody { public string bodyName; public Transform bodyTransform = new Transform(); }
 
-public class Part {
- public string partName;
- public float mass;
-}
+public class Part { public string partName; public float mass; }
 
 public class FlightCtrlState { public float mainThrottle; }
 public enum VesselType { Ship }

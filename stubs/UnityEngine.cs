@@ -32,8 +32,10 @@ namespace UnityEngine {
 
  public struct Quaternion {
   public float x, y, z, w;
-  public Quaternion(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
-  public static Quaternion Inverse(Quaternion q) { return new Quaternion(-q.x, -q.y, -q.z, q.w); }
+  public static Quaternion Inverse(Quaternion q) {
+   q.x = -q.x; q.y = -q.y; q.z = -q.z;
+   return q;
+  }
   // v + w t + u x t, with u the vector part and t = 2 u x v
   public static Vector3 operator *(Quaternion q, Vector3 v) {
    float tx = 2 * (q.y * v.z - q.z * v.y), ty = 2 * (q.z * v.x - q.x * v.z), tz = 2 * (q.x * v.y - q.y * v.x);

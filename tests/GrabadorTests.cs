@@ -1,24 +1,20 @@
 using System;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using KoogleRecorder;
 using UnityEngine;
 using Xunit;
 
-// The stand-in holds static state, so every test stays in this one class, which xunit runs in turn.
+// The stand-in holds static state: the tests stay in one class, which xunit runs in turn.
 public class GrabadorTests : IDisposable {
  const Vessel.Situations Aire = Vessel.Situations.FLYING, Tierra = Vessel.Situations.LANDED;
- readonly string raiz = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+ readonly string raiz = Directory.CreateTempSubdirectory().FullName;
  readonly Grabador g = new Grabador();
  readonly Vessel v = Nave("K");
 
  public GrabadorTests() {
-  Directory.CreateDirectory(raiz);
   KSPUtil.ApplicationRootPath = raiz;
-  HighLogic.SaveFolder = "s";
-  TimeWarp.CurrentRate = 1f;
-  Time.realtimeSinceStartup = 0f;
+  Time.realtimeSinceStartup = 0;
   Planetarium.ut = 0;
   FlightGlobals.ActiveVessel = v;
   g.SendMessage("Start");
@@ -31,11 +27,11 @@ public class GrabadorTests : IDisposable {
 
  static Vessel Nave(string nombre) {
   var n = new Vessel { vesselName = nombre, mainBody = new CelestialBody { bodyName = "Kerbin" } };
-  for (int i = 0; i < 3; i++) n.parts.Add(new Part { partName = "p" + i, mass = 1f });
+  for (int i = 0; i < 3; i++) n.parts.Add(new Part { partName = "p" + i });
   return n;
  }
 
- // Frames of 1/16 s, exact in binary, so the intervals fall cleanly.
+ // Frames of 1/16 s, exact in binary.
  void Cuadros(int n, Vessel.Situations sit = Aire) {
   for (int i = 0; i < n; i++) {
    FlightGlobals.ActiveVessel?.situation = sit;
@@ -45,7 +41,9 @@ public class GrabadorTests : IDisposable {
   }
  }
 
- string[] Archivos() { return Directory.GetFiles(raiz, "*.kgr", SearchOption.AllDirectories).OrderBy(f => f, StringComparer.Ordinal).ToArray(); }
+ string[] Archivos() {
+  return Directory.GetFiles(raiz, "*.kgr", SearchOption.AllDirectories).Order(StringComparer.Ordinal).ToArray();
+ }
 
  string[] Fin() {
   g.SendMessage("OnDestroy");
@@ -56,49 +54,41 @@ public class GrabadorTests : IDisposable {
  public void DespegueAbreArchivoConCabecera() {
   v.vesselName = "a/b";
   HighLogic.SaveFolder = null;
-  Cuadros(2, Vessel.Situations.PRELAUNCH);
-  Cuadros(2, Tierra);
-  Cuadros(2, Vessel.Situations.SPLASHED);
+  Cuadros(1, Vessel.Situations.PRELAUNCH);
+  Cuadros(1, Tierra);
+  Cuadros(1, Vessel.Situations.SPLASHED);
   Assert.Empty(Archivos());
   Cuadros(1);
-  string f = Archivos().Single();
-  Assert.Equal(Path.Combine(raiz, "GameData", "KoogleRecorder", "PluginData", "Grabaciones", "partida"),
-   Path.GetDirectoryName(f));
-  Assert.Matches(@"^\d{8}-\d{6} a_b\.kgr$", Path.GetFileName(f));
+  Assert.Matches(@"GameData/KoogleRecorder/PluginData/Grabaciones/partida/\d{8}-\d{6} a_b\.kgr$", Archivos().Single());
   var l = Fin();
   Assert.Equal("KOOGLERECORDER 1|recorder = 1.0.0|ksp = " + VersioningBase.GetVersionString()
-   + "|save = |vessel = a/b|pid = " + v.id.ToString("N") + "|type = Ship|start = 0.4375|SNAP 0.4375|VESSEL",
+   + "|save = |vessel = a/b|pid = " + v.id.ToString("N") + "|type = Ship|start = 0.25|SNAP 0.25|VESSEL",
    string.Join("|", l.Take(10)));
-  Assert.Equal("ENDSNAP|B Kerbin", string.Join("|", l.Skip(18).Take(2)));
-  Assert.StartsWith("S 0.4375;", l[20]);
-  Assert.Equal("END 0.4375", l[21]);
+  Assert.Equal("ENDSNAP|B Kerbin|S 0.25|END 0.25", string.Join("|", l.Skip(18).Select(x => x.Split(';')[0])));
  }
 
  [Fact]
  public void MuestrasCadaDecimaOMedioSegundoEnElMarcoDelCuerpo() {
-  float s = (float)Math.Sqrt(0.5);
-  v.mainBody.bodyTransform.rotation = new Quaternion(0, 0, s, s);
-  v.obt_velocity = new Vector3d(1, 0, 0);
-  v.srf_velocity = new Vector3d(0, 2, 0);
+  // The body turned 120 degrees about (1,1,1): orbital x and surface y are z and x in its frame.
+  v.mainBody.bodyTransform.rotation = new Quaternion { x = 0.5f, y = 0.5f, z = 0.5f, w = 0.5f };
+  v.obt_velocity = new Vector3d { x = 1 };
+  v.srf_velocity = new Vector3d { y = 2 };
   Cuadros(17);
-  TimeWarp.CurrentRate = 4f;
+  TimeWarp.CurrentRate = 4;
   Cuadros(16);
-  TimeWarp.CurrentRate = 1f;
+  TimeWarp.CurrentRate = 1;
   v.packed = true;
   Cuadros(1);
-  // Flushed after two seconds, though still open.
+  // Flushed after 2 s, while open.
   Assert.Equal(11, File.ReadAllLines(Archivos()[0]).Count(x => x.StartsWith("S ")));
   Cuadros(15);
   v.mainBody = new CelestialBody { bodyName = "Mun" };
   Cuadros(8);
   var l = Fin();
   Assert.Equal(14, l.Count(x => x.StartsWith("S ")));
-  Assert.Equal(new[] { "B Kerbin", "B Mun" }, l.Where(x => x.StartsWith("B ")));
-  Assert.StartsWith("S 3.5625;", l[l.Length - 2]);
-  // The body is turned 90 degrees about z, so orbital (1,0,0) is (0,-1,0) in its frame.
-  var vel = l.First(x => x.StartsWith("S ")).Split(';').Skip(8).Take(6)
-   .Select(x => Math.Round(double.Parse(x, CultureInfo.InvariantCulture), 5));
-  Assert.Equal(new double[] { 0, -1, 0, 2, 0, 0 }, vel);
+  Assert.Equal(["B Kerbin", "B Mun"], l.Where(x => x.StartsWith("B ")));
+  Assert.StartsWith("S 3.5625;", l[^2]);
+  Assert.Contains(";0;0;1;2;0;0;", l.First(x => x.StartsWith("S ")));
  }
 
  [Fact]
@@ -107,7 +97,7 @@ public class GrabadorTests : IDisposable {
   v.parts.RemoveAt(2);
   Cuadros(20);
   var l = Fin();
-  Assert.Equal(new[] { "SNAP 0.0625", "SNAP 1.125" }, l.Where(x => x.StartsWith("SNAP ")));
+  Assert.Equal(["SNAP 0.0625", "SNAP 1.125"], l.Where(x => x.StartsWith("SNAP ")));
   Assert.Equal(5, l.Count(x => x.StartsWith("\tpart = ")));
  }
 
@@ -116,7 +106,7 @@ public class GrabadorTests : IDisposable {
   GameEvents.onStageActivate.Fire(2);
   Cuadros(1);
   GameEvents.onStageActivate.Fire(1);
-  Assert.Equal(new[] { "EVT 0.0625 stage 1" }, Fin().Where(x => x.StartsWith("EVT")));
+  Assert.Equal(["EVT 0.0625 stage 1"], Fin().Where(x => x.StartsWith("EVT")));
  }
 
  [Fact]
@@ -124,13 +114,13 @@ public class GrabadorTests : IDisposable {
   Cuadros(1);
   Cuadros(320, Tierra);
   Cuadros(1);
-  Cuadros(482, Tierra);
-  Cuadros(10, Tierra);
+  Cuadros(492, Tierra);
   v.vesselName = "";
   Cuadros(1);
   var l = Fin();
-  Assert.StartsWith("S 50.25;", l[l.Length - 2]);
-  Assert.Equal("END 50.25", l.Last());
+  Assert.StartsWith("S 50.25;", l[^2]);
+  Assert.Equal("END 50.25", l[^1]);
+  // A new lift-off opens a new file, which names its body again.
   Assert.EndsWith(" _.kgr", Archivos()[1]);
   Assert.Contains("B Kerbin", File.ReadAllLines(Archivos()[1]));
  }
@@ -147,21 +137,20 @@ public class GrabadorTests : IDisposable {
   Cuadros(1);
   FlightGlobals.ActiveVessel = null;
   Cuadros(1);
-  g.SendMessage("OnDestroy");
-  Assert.Equal(new[] { "END 0.125", "END 0.375", "END 0.1875" }, Archivos().Select(f => File.ReadLines(f).Last()));
+  Assert.Equal(["END 0.125", "END 0.375", "END 0.1875"], Archivos().Select(f => File.ReadLines(f).Last()));
  }
 
  [Fact]
  public void ArchivoQueNoAbreSeReintentaElSiguienteCuadro() {
   // GameData as a file leaves no folder to make under it.
-  File.WriteAllText(Path.Combine(raiz, "GameData"), "");
+  File.WriteAllText(raiz + "/GameData", "");
   var err = Console.Error;
   var log = new StringWriter();
   Console.SetError(log);
   Cuadros(1);
   Console.SetError(err);
   Assert.Contains("[KoogleRecorder] can't record", log.ToString());
-  File.Delete(Path.Combine(raiz, "GameData"));
+  File.Delete(raiz + "/GameData");
   Cuadros(1);
   Assert.Equal("start = 0.125", Fin()[7]);
  }
