@@ -8,8 +8,7 @@ using UnityEngine;
 public class KSPAddon : Attribute {
  public enum Startup { Flight }
  public Startup startup;
- public bool once;
- public KSPAddon(Startup startup, bool once) { this.startup = startup; this.once = once; }
+ public KSPAddon(Startup startup, bool once) { this.startup = startup; }
 }
 
 public class EventData<T> {
