@@ -100,8 +100,9 @@ namespace KoogleRecorder {
     Debug.Log("[KoogleRecorder] recording " + ruta);
    } catch (Exception e) {
     Debug.LogError("[KoogleRecorder] can't record: " + e.Message);
-    // A failed open leaves w null, so Update tries again next frame while the craft is still
-    // airborne.
+    // A failed start closes what it opened and leaves w null, so Update tries again next frame
+    // while the craft is still airborne.
+    try { w?.Close(); } catch { }
     w = null;
    }
   }
@@ -164,9 +165,10 @@ namespace KoogleRecorder {
   void Cerrar() {
    if (w == null) return;
    try {
-    w.WriteLine("END " + N(Planetarium.GetUniversalTime()));
-    w.Close();
-   } catch { }
+    try { w.WriteLine("END " + N(Planetarium.GetUniversalTime())); } finally { w.Close(); }
+   } catch (Exception e) {
+    Debug.LogError("[KoogleRecorder] can't end: " + e.Message);
+   }
    w = null;
   }
 

@@ -151,7 +151,13 @@ public class GrabadorTests : IDisposable {
   Console.SetError(err);
   Assert.Contains("[KoogleRecorder] can't record", log.ToString());
   File.Delete(raiz + "/GameData");
+  // Fails after the open, and closes the file.
+  var c = v.mainBody;
+  v.mainBody = null;
   Cuadros(1);
-  Assert.Equal("start = 0.125", Fin()[7]);
+  Assert.NotEmpty(File.ReadAllText(Archivos()[0]));
+  v.mainBody = c;
+  Cuadros(1);
+  Assert.Equal("start = 0.1875", File.ReadAllLines(Archivos()[^1])[7]);
  }
 }
